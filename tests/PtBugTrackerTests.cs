@@ -52,7 +52,7 @@ namespace Zenrelia.Debug.Tests
             throw new TimeoutException("never got: " + expected);
         }
 
-        // The last report in the file that holds the expected text.
+        // Waits until the file holds the expected text, then returns the last report in it.
         private static string WaitForReport(string file, string expected)
         {
             string[] reports = WaitFor(() => File.ReadAllText(file), expected).Split(new[] { Separator }, StringSplitOptions.None);
