@@ -36,11 +36,13 @@ namespace Zenrelia.Debug
             if (!_initialized)
                 return;
 
+            // Cleared first, so that later calls return doing nothing instead of calling Set on
+            // the closed event.
+            _initialized = false;
             if (_bgThread != null)
             {
                 _bgThread.Abort();
             }
-            // Closing the event means a later AddErrorMessage call would throw when it calls Set.
             ThreadSyncer.Close();
         }
 
@@ -103,8 +105,8 @@ namespace Zenrelia.Debug
         }
 
         /// <summary>
-        /// Unlike the numbered overload, this one takes no lock, so it can interleave with other
-        /// writers.
+        /// Unlike the numbered overload, this one takes no lock here, so its Set call can interleave
+        /// with other writers.
         /// </summary>
         public static void AddErrorMessage(string errorMessage)
         {

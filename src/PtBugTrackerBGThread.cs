@@ -21,6 +21,9 @@ namespace Zenrelia.Debug
         private string _currentStackTrace = "";
         private string _currentSource = "";
 
+        // Guards the fields above, so that a report added while Run writes the last one is not reset.
+        private object _locker = new object();
+
         public PtBugTrackerBGThread(string errorFileName, ThreadPriority priority)
         {
             _errorFileName = errorFileName;
@@ -43,17 +46,27 @@ namespace Zenrelia.Debug
         /// </summary>
         public void AddErrorMessage(int errorNumber, string errorLocation, string errorMessage)
         {
-            _currentErrorNumber = errorNumber;
-            _currentErrorMessage = errorMessage;
-            _currentLocation = errorLocation;
+            lock (_locker)
+            {
+                _currentErrorNumber = errorNumber;
+                _currentErrorMessage = errorMessage;
+                _currentLocation = errorLocation;
+                _currentStackTrace = "";
+                _currentSource = "";
+            }
         }
 
         public void AddErrorMessage(string errorMessage)
         {
-            // -1 marks "no number", which leaves out the error-number line in the report.
-            _currentErrorNumber = -1;
-            _currentErrorMessage = errorMessage;
-            _currentLocation = "";
+            lock (_locker)
+            {
+                // -1 marks "no number", which leaves out the error-number line in the report.
+                _currentErrorNumber = -1;
+                _currentErrorMessage = errorMessage;
+                _currentLocation = "";
+                _currentStackTrace = "";
+                _currentSource = "";
+            }
         }
 
         /// <summary>
@@ -61,11 +74,14 @@ namespace Zenrelia.Debug
         /// </summary>
         public void AddErrorMessage(string errorMessage, string stackTrace, string source)
         {
-            _currentErrorNumber = -1;
-            _currentErrorMessage = errorMessage;
-            _currentStackTrace = stackTrace ?? "";
-            _currentSource = source ?? "";
-            _currentLocation = "";
+            lock (_locker)
+            {
+                _currentErrorNumber = -1;
+                _currentErrorMessage = errorMessage;
+                _currentStackTrace = stackTrace ?? "";
+                _currentSource = source ?? "";
+                _currentLocation = "";
+            }
         }
 
 
@@ -79,51 +95,54 @@ namespace Zenrelia.Debug
                     // report.
                     PtBugTracker.ThreadSyncer.WaitOne();
 
-                    StringBuilder sb = new StringBuilder();
-                    if (_currentErrorNumber > -1)
+                    lock (_locker)
                     {
-                        // Pads to four digits, for example 7 becomes "#0007".
-                        sb.AppendLine("[ERROR NUMBER] #" + _currentErrorNumber.ToString("0000"));
-                    }
-                    sb.AppendLine("[TIME]         " + System.DateTime.Now.ToLongDateString() + ", " + System.DateTime.Now.ToLongTimeString());
-                    if (_currentLocation.Length > 0)
-                    {
-                        sb.AppendLine("[LOCATION]     " + _currentLocation);
-                    }
-                    if (_currentSource.Length > 0)
-                    {
-                        sb.AppendLine("[SOURCE]     " + _currentSource);
-                    }
-                    if (_currentErrorMessage.Length > 0)
-                    {
-                        sb.AppendLine("[MESSAGE]      " + _currentErrorMessage);
-                    }
-                    if (_currentStackTrace.Length > 0) {
-                        sb.AppendLine("[TRACE]      " + _currentStackTrace);
-                    }
-                    sb.AppendLine();
-                    sb.AppendLine("------------------------------------------------------");
-                    sb.AppendLine();
+                        StringBuilder sb = new StringBuilder();
+                        if (_currentErrorNumber > -1)
+                        {
+                            // Pads to four digits, for example 7 becomes "#0007".
+                            sb.AppendLine("[ERROR NUMBER] #" + _currentErrorNumber.ToString("0000"));
+                        }
+                        sb.AppendLine("[TIME]         " + System.DateTime.Now.ToLongDateString() + ", " + System.DateTime.Now.ToLongTimeString());
+                        if (_currentLocation.Length > 0)
+                        {
+                            sb.AppendLine("[LOCATION]     " + _currentLocation);
+                        }
+                        if (_currentSource.Length > 0)
+                        {
+                            sb.AppendLine("[SOURCE]     " + _currentSource);
+                        }
+                        if (_currentErrorMessage.Length > 0)
+                        {
+                            sb.AppendLine("[MESSAGE]      " + _currentErrorMessage);
+                        }
+                        if (_currentStackTrace.Length > 0) {
+                            sb.AppendLine("[TRACE]      " + _currentStackTrace);
+                        }
+                        sb.AppendLine();
+                        sb.AppendLine("------------------------------------------------------");
+                        sb.AppendLine();
 
-                    Console.WriteLine(sb.ToString());
+                        Console.WriteLine(sb.ToString());
 
-                    try
-                    {
-                        // A failed file write is swallowed so the loop keeps running; the console
-                        // copy has already been written.
-                        File.AppendAllText(_errorFileName, sb.ToString());
-                    }
-                    catch
-                    {
-                    }
+                        try
+                        {
+                            // A failed file write is swallowed so the loop keeps running; the console
+                            // copy has already been written.
+                            File.AppendAllText(_errorFileName, sb.ToString());
+                        }
+                        catch
+                        {
+                        }
 
-                    // Resetting after each report stops fields set by one overload from showing up
-                    // in the next report.
-                    _currentErrorNumber = -1;
-                    _currentErrorMessage = "";
-                    _currentLocation = "";
-                    _currentStackTrace = "";
-                    _currentSource = "";
+                        // Resetting after each report stops fields set by one overload from showing up
+                        // in the next report.
+                        _currentErrorNumber = -1;
+                        _currentErrorMessage = "";
+                        _currentLocation = "";
+                        _currentStackTrace = "";
+                        _currentSource = "";
+                    }
                 }
 
             }

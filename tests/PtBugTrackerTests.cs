@@ -8,14 +8,24 @@ using Xunit;
 namespace Zenrelia.Debug.Tests
 {
     // PtBugTracker is static, so its tests stay in this one class and run one after another. Each
-    // ends with Abort, in Dispose, so that a failed test does not leave its worker running.
+    // ends with Abort, in Dispose, and waits for the worker to end, so that a failed test does not
+    // leave its worker running to take the next test's reports.
     public class PtBugTrackerTests : IDisposable
     {
         private const string Separator = "------------------------------------------------------";
 
         public void Dispose()
         {
+            Thread worker = Worker();
             PtBugTracker.Abort();
+            worker?.Join(5000);
+        }
+
+        // The worker thread of the last Init, read by reflection: no public member shows it.
+        private static Thread Worker()
+        {
+            object bgThread = typeof(PtBugTracker).GetField("_bgThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return bgThread == null ? null : (Thread)bgThread.GetType().GetField("worker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bgThread);
         }
 
         private static string NewTempFolder()
@@ -99,6 +109,44 @@ namespace Zenrelia.Debug.Tests
             Assert.DoesNotContain("[LOCATION]", plain);
         }
 
+        // Holds the worker inside its console write until the test lets it go on.
+        private class HeldWriter : StringWriter
+        {
+            public readonly ManualResetEvent Entered = new ManualResetEvent(false);
+            public readonly ManualResetEvent Released = new ManualResetEvent(false);
+
+            public override void WriteLine(string value)
+            {
+                Entered.Set();
+                Released.WaitOne();
+                base.WriteLine(value);
+            }
+        }
+
+        [Fact]
+        public void ReportAddedWhileTheWorkerWritesTheLastOneIsNotLost()
+        {
+            TextWriter console = Console.Out;
+            HeldWriter output = new HeldWriter();
+            Console.SetOut(output);
+            string file = InitWithNewFile();
+            try
+            {
+                PtBugTracker.AddErrorMessage("first report");
+                Assert.True(output.Entered.WaitOne(10000), "the worker never wrote");
+                Thread other = new Thread(() => PtBugTracker.AddErrorMessage("second report"));
+                other.Start();
+                other.Join(500);
+                output.Released.Set();
+                WaitForReport(file, "[MESSAGE]      second report");
+            }
+            finally
+            {
+                output.Released.Set();
+                Console.SetOut(console);
+            }
+        }
+
         [Fact]
         public void ExceptionReportHasSourceAndTraceOnlyWhenThrown()
         {
@@ -162,13 +210,13 @@ namespace Zenrelia.Debug.Tests
             string file = InitWithNewFile();
             PtBugTracker.AddErrorMessage("before abort");
             WaitForReport(file, "before abort");
-            object bgThread = typeof(PtBugTracker).GetField("_bgThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Thread worker = (Thread)bgThread.GetType().GetField("worker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bgThread);
+            Thread worker = Worker();
 
             PtBugTracker.Abort();
 
             Assert.True(worker.Join(5000), "the worker still runs");
-            Assert.Throws<ObjectDisposedException>(() => PtBugTracker.AddErrorMessage("after abort"));
+            Assert.True(PtBugTracker.ThreadSyncer.SafeWaitHandle.IsClosed, "the syncer is still open");
+            PtBugTracker.AddErrorMessage("after abort");
             Assert.DoesNotContain("after abort", File.ReadAllText(file));
         }
 
