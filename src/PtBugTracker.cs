@@ -122,10 +122,7 @@ namespace Zenrelia.Debug
             if (!_initialized)
                 return;
 
-            string errorMessage = ex.Message;
-            string stackTrace = ex.StackTrace;
-            string source = ex.Source;
-            _bgThread.AddErrorMessage(errorMessage, stackTrace, source);
+            _bgThread.AddErrorMessage(ex.Message, ex.StackTrace, ex.Source);
             ThreadSyncer.Set();
             
         }
