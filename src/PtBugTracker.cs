@@ -21,8 +21,7 @@ namespace Zenrelia.Debug
         public static void Init(Form form, string errorFilename)
         {
             _form = form;
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.UnhandledException += new UnhandledExceptionEventHandler(currentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += currentDomain_UnhandledException;
             // Created before the worker starts because Run waits on this event immediately.
             ThreadSyncer = new AutoResetEvent(false);
             _bgThread = new PtBugTrackerBGThread(errorFilename, ThreadPriority.BelowNormal);

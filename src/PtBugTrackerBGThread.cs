@@ -27,7 +27,7 @@ namespace Zenrelia.Debug
         public PtBugTrackerBGThread(string errorFileName, ThreadPriority priority)
         {
             _errorFileName = errorFileName;
-            worker = new Thread(new ThreadStart(this.Run));
+            worker = new Thread(Run);
             worker.Name = "PtBugTrackerBGThread";
             worker.Priority = priority;
             // A background thread does not keep the process alive, so a pending report can be lost
